@@ -684,9 +684,9 @@ namespace CNCSim
             do
             {
                 end = _simulation.Update(dt);
-                // The last step rebuilds with OptimizeBuffer; the other steps use ResetMesh so the
+                // The last step rebuilds with OptimizeMesh; the other steps use ResetMesh so the
                 // mesh keeps up while the path is still running.
-                _scene.Mesh.UpdateMesh(_simulation.Material, _simulation.Controller, end ? IndicesUpdateMode.OptimizeBuffer : IndicesUpdateMode.ResetMesh);
+                _scene.Mesh.UpdateMesh(_simulation.Material, _simulation.Controller, end ? IndicesUpdateMode.OptimizeMesh : IndicesUpdateMode.ResetMesh);
 
                 // The end of the path stops the timer and reports 100 percent. The distance is not
                 // added for this final step.
@@ -906,7 +906,7 @@ namespace CNCSim
             _simulation.Material.CurrentDeformation.WasDeformation = true;
             // Keeps the running buffer mode while timer playback is active; otherwise the buffer
             // is optimized.
-            _scene.Mesh.RecreateMesh(_simulation.Material, _simulation.Controller, isOneThreadedSimulationPlaying ? IndicesUpdateMode.ResetBuffer : IndicesUpdateMode.OptimizeBuffer);
+            _scene.Mesh.RecreateMesh(_simulation.Material, _simulation.Controller, isOneThreadedSimulationPlaying ? IndicesUpdateMode.ResetMesh : IndicesUpdateMode.OptimizeMesh);
             Refresh();
         }
         #endregion

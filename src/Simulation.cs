@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using ISLib.Drawing.RenderSystem;
 using ISLib.Drawing.RenderSystem.Cameras;
-using ISLib.Drawing.RenderSystem.BoundingVolumes;
 using ISLib.Math;
 using CNCSim.Milling;
 using CNCSim.Drawing.Objects;

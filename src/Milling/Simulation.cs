@@ -4,7 +4,6 @@ using CNCSim.Milling.Tools;
 using CNCSim.Milling.Controllers;
 using CNCSim.Drawing.Tools;
 using CNCSim.Drawing.Objects;
-using CNCSim.Drawing.Controllers;
 
 namespace CNCSim.Milling
 {

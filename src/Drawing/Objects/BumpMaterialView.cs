@@ -459,7 +459,7 @@ namespace CNCSim.Drawing.Objects
             float xPos = 0;
             float yPos = 0;
             BitmapData b = _normalMap.LockBits(new Rectangle(0, 0, _normalMap.Width, _normalMap.Height),
-                ImageLockMode.WriteOnly, _normalMap.PixelFormat);
+                ImageLockMode.ReadWrite, _normalMap.PixelFormat);
             for (int j = llY; j <= urY; j++)
             {
                 byte* memory = (byte*)(void*)b.Scan0;

@@ -1,7 +1,6 @@
 using CNCSim.Milling;
 using CNCSim.Milling.Controllers;
 using CNCSim.Milling.Objects;
-using CNCSim.Milling.Utils;
 using ISLib.Drawing.RenderSystem;
 using ISLib.Drawing.RenderSystem.Vertex;
 using ISLib.Math;

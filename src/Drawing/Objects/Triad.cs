@@ -23,7 +23,7 @@ namespace CNCSim.Drawing.Objects
             // Without depth test or depth writes, the axes always show on top and do not hide
             // geometry drawn later.
             Gl.glDisable(Gl.GL_DEPTH_TEST);
-            Gl.glDepthMask(Gl.GL_FALSE);
+            Gl.glDepthMask(false);
 
             Gl.glBegin(Gl.GL_LINES);
 

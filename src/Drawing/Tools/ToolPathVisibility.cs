@@ -1,6 +1,5 @@
 using ISLib.Drawing.RenderSystem;
 using ISLib.Drawing.RenderSystem.Cameras;
-using ISLib.Drawing.RenderSystem.Drawers;
 using CNCSim.Milling;
 using CNCSim.Milling.Objects;
 using Tao.OpenGl;
