@@ -171,13 +171,25 @@ namespace ISLib.Drawing.OpenGL.RenderSystem
         protected void createVertexBuffer()
         {
             releaseVertexBuffer();
-            _vertexBuffer = Marshal.AllocHGlobal(System.Math.Max(1, _vertsCount) * VertexSize);
+            _vertexBuffer = allocate(_vertsCount * VertexSize);
         }
 
         protected void createIndexBuffer()
         {
             releaseIndexBuffer();
-            _indexBuffer = Marshal.AllocHGlobal(System.Math.Max(1, _indicesCount) * sizeof(uint));
+            _indexBuffer = allocate(_indicesCount * sizeof(uint));
+        }
+
+        /// <summary>
+        /// Zeroed memory, as a new GL buffer object comes, so that indices a caller reserves but
+        /// never writes name the first vertex.
+        /// </summary>
+        private static IntPtr allocate(int size)
+        {
+            size = System.Math.Max(1, size);
+            IntPtr buffer = Marshal.AllocHGlobal(size);
+            Marshal.Copy(new byte[size], 0, buffer, size);
+            return buffer;
         }
 
         protected void* mapVertexBuffer()

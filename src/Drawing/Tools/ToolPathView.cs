@@ -121,6 +121,10 @@ namespace CNCSim.Drawing.Tools
         /// </summary>
         private unsafe void context_ToolViewColorChanged(System.Drawing.Color col)
         {
+            // With no path loaded there is nothing to recolour.
+            if (_context.Positions == null)
+                return;
+
             var verts = (PositionColored*)mapVertexBuffer();
 
             Vector3 toolColor = new Vector3(_toolViewSettings.ToolColor.R / 255.0f, _toolViewSettings.ToolColor.G / 255.0f, _toolViewSettings.ToolColor.B / 255.0f);
@@ -186,10 +190,10 @@ namespace CNCSim.Drawing.Tools
                 _startVertexIndex = 0;
                 _endVertexIndex = _curPathIndex;
             }
-            else if (_settings.PathVisibility == ToolPathVisibility.Hide)
+            else if (_settings.PathVisibility == ToolPathVisibility.Whole)
             {
                 _startVertexIndex = 0;
-                _endVertexIndex = 0;
+                _endVertexIndex = _vertsCount;
             }
 
             base.Render(drawArgs);

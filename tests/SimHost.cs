@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
+using CNCSim.Milling;
+using CNCSim.Milling.Objects;
+using ISLib.Drawing.OpenGL.RenderSystem;
+using ISLib.Drawing.RenderSystem;
+using ISLib.Math;
+using Xunit;
+
+namespace CNCSim.Tests
+{
+    /// <summary>
+    /// The OpenGL render system, kept where the tests can reach the one that the control made.
+    /// </summary>
+    public class TestRenderSystem : OpenGLRenderSystem
+    {
+        public static TestRenderSystem Current;
+
+        public TestRenderSystem()
+        {
+            Current = this;
+        }
+    }
+
+    /// <summary>
+    /// A shown form with a CNCSimControl set up as a host does it, and a logger that keeps the
+    /// lines. The tool starts 10 mm above the default 150 x 150 x 60 block, so that a record's
+    /// X and Y are block coordinates and its Z the depth below the top.
+    /// </summary>
+    public sealed class SimHost : IDisposable, ILogger
+    {
+        public readonly Form Form = new Form();
+        public readonly CNCSimControl Sim = new CNCSimControl();
+        public readonly List<string> Lines = new List<string>();
+        public readonly bool Initialized;
+
+        public SimHost() : this(typeof(TestRenderSystem))
+        {
+        }
+
+        public SimHost(Type renderSystemType)
+        {
+            Form.ClientSize = new System.Drawing.Size(400, 300);
+            Sim.Dock = DockStyle.Fill;
+            Form.Controls.Add(Sim);
+            Form.Show();
+            Application.DoEvents();
+            RenderSystemCreateArgs createArgs = new RenderSystemCreateArgs();
+            createArgs.RenderTarget = Sim;
+            Initialized = Sim.Initialize(renderSystemType, createArgs, this);
+            if (Initialized)
+                Sim.StartToolPosition = new Vector3(0, 0, 70);
+        }
+
+        /// <summary>
+        /// The control's own block, as its simulation cuts it.
+        /// </summary>
+        public Material Material
+        {
+            get
+            {
+                FieldInfo field = typeof(CNCSimControl).GetField("_simulation", BindingFlags.NonPublic | BindingFlags.Instance);
+                return ((Simulation)field.GetValue(Sim)).Material;
+            }
+        }
+
+        /// <summary>
+        /// The block's height at the grid node nearest to (x, y).
+        /// </summary>
+        public float Height(float x, float y)
+        {
+            float cell = Sim.MaterialCellSize;
+            return Material.HeightMap[(int)(x / cell + 0.5f), (int)(y / cell + 0.5f)];
+        }
+
+        /// <summary>
+        /// A record in the layout the README gives; without a line it has 12 bytes.
+        /// </summary>
+        public static byte[] Record(float x, float y, float z, int? line = null)
+        {
+            List<byte> bytes = new List<byte>();
+            bytes.AddRange(BitConverter.GetBytes(x));
+            bytes.AddRange(BitConverter.GetBytes(y));
+            bytes.AddRange(BitConverter.GetBytes(z));
+            if (line != null)
+                bytes.AddRange(BitConverter.GetBytes(line.Value));
+            return bytes.ToArray();
+        }
+
+        public void Load(params byte[][] records)
+        {
+            Sim.Positions = new List<byte[]>(records);
+        }
+
+        /// <summary>
+        /// Handles window messages until done says so; false after ten seconds.
+        /// </summary>
+        public static bool PumpUntil(Func<bool> done)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (watch.ElapsedMilliseconds > 10000)
+                    return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Starts playback from the beginning and waits for SimulationEnded; returns its percent.
+        /// </summary>
+        public float Play(PlayMode mode, int endIndex = -1)
+        {
+            float? ended = null;
+            UpdateDelegate handler = delegate(float percent) { ended = percent; };
+            Sim.SimulationEnded += handler;
+            Sim.StartSimulation(mode, StartMode.FromBegining, endIndex);
+            Assert.True(PumpUntil(() => ended != null), "playback did not end");
+            Sim.SimulationEnded -= handler;
+            return ended.Value;
+        }
+
+        public void Log(LogLevel level, string text)
+        {
+            Lines.Add(text);
+        }
+
+        public void LogLine(LogLevel level, string text)
+        {
+            Lines.Add(level + ": " + text);
+        }
+
+        public void Dispose()
+        {
+            Form.Close();
+            Form.Dispose();
+        }
+    }
+}
