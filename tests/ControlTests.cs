@@ -34,7 +34,7 @@ namespace CNCSim.Tests
                 Assert.Contains("Info: Created render system of a type " + typeof(TestRenderSystem), host.Lines);
 
                 host.Sim.Refresh();
-                settle();
+                SimHost.Settle();
 
                 // The block's top fills the middle of the view from above, in its goldenrod.
                 Color pixel;
@@ -134,7 +134,7 @@ namespace CNCSim.Tests
         /// </summary>
         private static void assertCentreRayAlong(Vector3 direction)
         {
-            settle();
+            SimHost.Settle();
             Vector3 from, to;
             centreRay(out from, out to);
             Vector3 ray = to - from;
@@ -156,16 +156,7 @@ namespace CNCSim.Tests
         {
             Process process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false });
             Assert.True(SimHost.PumpUntil(() => process.HasExited));
-            settle();
-        }
-
-        /// <summary>
-        /// Handles window messages for a while, so that what they draw has been drawn.
-        /// </summary>
-        private static void settle()
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            SimHost.PumpUntil(() => watch.ElapsedMilliseconds > 200);
+            SimHost.Settle();
         }
     }
 }

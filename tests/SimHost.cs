@@ -112,6 +112,15 @@ namespace CNCSim.Tests
         }
 
         /// <summary>
+        /// Handles window messages for a while, so that what they draw has been drawn.
+        /// </summary>
+        public static void Settle()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            PumpUntil(() => watch.ElapsedMilliseconds > 200);
+        }
+
+        /// <summary>
         /// Starts playback from the beginning and waits for SimulationEnded; returns its percent.
         /// </summary>
         public float Play(PlayMode mode, int endIndex = -1)
