@@ -92,6 +92,10 @@ namespace ISLib.Drawing.OpenGL.RenderSystem
             Gl.glEnable(Gl.GL_LIGHTING);
             Gl.glColorMaterial(Gl.GL_FRONT_AND_BACK, Gl.GL_AMBIENT_AND_DIFFUSE);
             Gl.glEnable(Gl.GL_COLOR_MATERIAL);
+            // Mesa leaves the material alone when glColor repeats the current colour, and a
+            // colour restored by glPopAttrib does not reach the material: a colour that no draw
+            // uses keeps the first glColor of each draw in the material.
+            Gl.glColor4f(0, 0, 0, 0);
             Gl.glEnable(Gl.GL_NORMALIZE);
             Gl.glEnable(Gl.GL_DEPTH_TEST);
             Camera.Apply();
