@@ -249,7 +249,7 @@ namespace ISLib.Drawing.OpenGL.RenderSystem
             if (_indicesCount > 0 && _indexBuffer != IntPtr.Zero)
                 Gl.glDrawElements(mode, _indicesCount, Gl.GL_UNSIGNED_INT, _indexBuffer);
             else if (_endVertexIndex > _startVertexIndex)
-                Gl.glDrawArrays(mode, _startVertexIndex, System.Math.Min(_endVertexIndex, _vertsCount) - _startVertexIndex);
+                Gl.glDrawArrays(mode, _startVertexIndex, _endVertexIndex - _startVertexIndex);
 
             Gl.glDisableClientState(Gl.GL_VERTEX_ARRAY);
             Gl.glDisableClientState(Gl.GL_NORMAL_ARRAY);
