@@ -58,10 +58,9 @@ namespace CNCSim.Tests
                 float cellSize = host.Sim.OptimizeCellSize(8);
 
                 uint vertexMb, indexMb;
-                CNCSim.Drawing.Objects.MaterialBase mesh = meshOf(host);
-                mesh.GetBuffersSizes(cellSize, out vertexMb, out indexMb);
+                host.Mesh.GetBuffersSizes(cellSize, out vertexMb, out indexMb);
                 Assert.True(vertexMb + indexMb < 8);
-                mesh.GetBuffersSizes(cellSize / 2, out vertexMb, out indexMb);
+                host.Mesh.GetBuffersSizes(cellSize / 2, out vertexMb, out indexMb);
                 Assert.False(vertexMb + indexMb < 8);
                 Assert.Equal(cellSize, host.Sim.MaterialCellSize);
                 Assert.Equal((int)(150 / cellSize) + 1, host.Material.HeightMap.GetLength(0));
@@ -137,12 +136,6 @@ namespace CNCSim.Tests
         {
             host.Load(SimHost.Record(75, 75, 5), SimHost.Record(75, 75, -5));
             host.Play(PlayMode.ToEnd);
-        }
-
-        private static CNCSim.Drawing.Objects.MaterialBase meshOf(SimHost host)
-        {
-            System.Reflection.FieldInfo field = typeof(CNCSimControl).GetField("_scene", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            return ((CNCSim.Drawing.Scene)field.GetValue(host.Sim)).Mesh;
         }
     }
 }

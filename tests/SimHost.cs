@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
+using CNCSim.Drawing;
+using CNCSim.Drawing.Objects;
 using CNCSim.Milling;
 using CNCSim.Milling.Objects;
 using ISLib.Drawing.OpenGL.RenderSystem;
@@ -60,11 +62,20 @@ namespace CNCSim.Tests
         /// </summary>
         public Material Material
         {
-            get
-            {
-                FieldInfo field = typeof(CNCSimControl).GetField("_simulation", BindingFlags.NonPublic | BindingFlags.Instance);
-                return ((Simulation)field.GetValue(Sim)).Material;
-            }
+            get { return ((Simulation)controlField("_simulation")).Material; }
+        }
+
+        /// <summary>
+        /// The control's own mesh of the block.
+        /// </summary>
+        public MaterialBase Mesh
+        {
+            get { return ((Scene)controlField("_scene")).Mesh; }
+        }
+
+        private object controlField(string name)
+        {
+            return typeof(CNCSimControl).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Sim);
         }
 
         /// <summary>
