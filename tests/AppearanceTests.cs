@@ -1,4 +1,10 @@
+using System;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using CNCSim.Drawing.Tools;
+using CNCSim.Milling;
+using ISLib.Math;
 using Xunit;
 
 namespace CNCSim.Tests
@@ -31,6 +37,77 @@ namespace CNCSim.Tests
                 host.Load(SimHost.Record(20, 20, 5), SimHost.Record(20, 20, -3));
                 host.Sim.ToolViewColor = Color.Blue;
             }
+        }
+
+        [Fact]
+        public void PlainViewShowsTheMaterialTextureAndTheCutterKeepsItsColour()
+        {
+            string file = Path.GetTempFileName();
+            using (Bitmap checkers = new Bitmap(64, 64))
+            {
+                for (int x = 0; x < 64; x++)
+                    for (int y = 0; y < 64; y++)
+                        checkers.SetPixel(x, y, (x / 8 + y / 8) % 2 == 0 ? Color.Red : Color.Lime);
+                checkers.Save(file, ImageFormat.Bmp);
+            }
+
+            using (SimHost host = new SimHost())
+            {
+                host.Sim.EnableMaterialBumpMapping = false;
+                host.Sim.MaterialColor = Color.White;
+                host.Sim.MaterialTexture = file;
+                host.Sim.ToolViewColor = Color.Blue;
+                host.Sim.ToolPosition = new Vector3(75, 75, 65);
+
+                using (Bitmap screen = host.Screenshot())
+                {
+                    Assert.True(count(screen, pixel => pixel.R > 120 && pixel.G < 60 && pixel.B < 60) > 1000);
+                    Assert.True(count(screen, pixel => pixel.G > 120 && pixel.R < 60 && pixel.B < 60) > 1000);
+                    Color cutter = screen.GetPixel(200, 150);
+                    Assert.True(cutter.B > 100 && cutter.R < 40 && cutter.G < 40, cutter.ToString());
+                }
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void ToolPathVisibilityDrawsThePlayedPartTheWholePathOrNone()
+        {
+            using (SimHost host = new SimHost())
+            {
+                host.Sim.ToolViewColor = Color.Magenta;
+                host.Sim.ToolPathVisibility = ToolPathVisibility.ProcessedOnly;
+                host.Load(SimHost.Record(20, 75, 2, 1), SimHost.Record(75, 75, 2, 2), SimHost.Record(130, 75, 2, 3),
+                    SimHost.Record(130, 130, 2, 4), SimHost.Record(20, 130, 2, 5));
+                host.Play(PlayMode.ToIndex, 2);
+                // The lit cutter can take the path's colour: it is moved out of the view.
+                host.Sim.ToolPosition = new Vector3(-5000, 75, 70);
+                int played = pathPixels(host);
+
+                host.Sim.ToolPathVisibility = ToolPathVisibility.Whole;
+                int whole = pathPixels(host);
+                host.Sim.ToolPathVisibility = ToolPathVisibility.Hide;
+
+                Assert.True(played > 20);
+                Assert.True(whole > played + 100, played + " " + whole);
+                Assert.Equal(0, pathPixels(host));
+            }
+        }
+
+        private static int pathPixels(SimHost host)
+        {
+            using (Bitmap screen = host.Screenshot())
+                return count(screen, pixel => pixel.R == 255 && pixel.G == 0 && pixel.B == 255);
+        }
+
+        private static int count(Bitmap screen, Func<Color, bool> matches)
+        {
+            int found = 0;
+            for (int x = 0; x < screen.Width; x++)
+                for (int y = 0; y < screen.Height; y++)
+                    if (matches(screen.GetPixel(x, y)))
+                        found++;
+            return found;
         }
     }
 }

@@ -33,17 +33,10 @@ namespace CNCSim.Tests
                 Assert.True(host.Initialized);
                 Assert.Contains("Info: Created render system of a type " + typeof(TestRenderSystem), host.Lines);
 
-                host.Sim.Refresh();
-                SimHost.Settle();
-
                 // The block's top fills the middle of the view from above, in its goldenrod.
                 Color pixel;
-                using (Bitmap screen = new Bitmap(1, 1))
-                {
-                    using (Graphics graphics = Graphics.FromImage(screen))
-                        graphics.CopyFromScreen(host.Sim.PointToScreen(new Point(200, 150)), Point.Empty, screen.Size);
-                    pixel = screen.GetPixel(0, 0);
-                }
+                using (Bitmap screen = host.Screenshot())
+                    pixel = screen.GetPixel(200, 150);
                 Assert.True(pixel.R > 150 && pixel.G > 100 && pixel.B < 80, pixel.ToString());
             }
         }

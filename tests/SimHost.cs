@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using CNCSim.Drawing;
@@ -85,6 +86,19 @@ namespace CNCSim.Tests
         {
             float cell = Sim.MaterialCellSize;
             return Material.HeightMap[(int)(x / cell + 0.5f), (int)(y / cell + 0.5f)];
+        }
+
+        /// <summary>
+        /// What the control shows on the screen once it has been drawn again.
+        /// </summary>
+        public Bitmap Screenshot()
+        {
+            Sim.Refresh();
+            Settle();
+            Bitmap screen = new Bitmap(Sim.ClientSize.Width, Sim.ClientSize.Height);
+            using (Graphics graphics = Graphics.FromImage(screen))
+                graphics.CopyFromScreen(Sim.PointToScreen(Point.Empty), Point.Empty, screen.Size);
+            return screen;
         }
 
         /// <summary>

@@ -98,6 +98,9 @@ namespace ISLib.Drawing.OpenGL.RenderSystem
             Gl.glColor4f(0, 0, 0, 0);
             Gl.glEnable(Gl.GL_NORMALIZE);
             Gl.glEnable(Gl.GL_DEPTH_TEST);
+            // The mesh binds its texture on unit 0; draws with no texture bound stay untextured.
+            Gl.glActiveTexture(Gl.GL_TEXTURE0);
+            Gl.glEnable(Gl.GL_TEXTURE_2D);
             Camera.Apply();
 
             Gl.glGetDoublev(Gl.GL_MODELVIEW_MATRIX, _modelview);
