@@ -609,6 +609,10 @@ namespace CNCSim
             {
                 components.Dispose();
             }
+            if (disposing && _updateTimer != null)
+            {
+                _updateTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
         #endregion
@@ -776,10 +780,14 @@ namespace CNCSim
 
         public void StopSimulation()
         {
+            // Only timer playback cuts on this thread; a worker run still cutting rebuilds the
+            // mesh itself in endSimInvoked once its loop has seen endSimOnly.
+            bool timerPlaying = _updateTimer.Enabled;
             _updateTimer.Stop();
             // Stops both kinds of playback: the timer and the worker loop.
             endSimOnly = true;
-            _scene.Mesh.UpdateIndices(_simulation.Material, IndicesUpdateMode.OptimizeMesh);
+            if (timerPlaying)
+                _scene.Mesh.UpdateIndices(_simulation.Material, IndicesUpdateMode.OptimizeMesh);
         }
         /// <summary>
         /// Reset simulation

@@ -2,8 +2,13 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using CNCSim.Drawing.Tools;
 using CNCSim.Milling;
+using CNCSim.Milling.Tools;
+using ISLib.Drawing.OpenGL.RenderSystem;
+using ISLib.Drawing.RenderSystem.Vertex;
 using ISLib.Math;
 using Xunit;
 
@@ -92,6 +97,46 @@ namespace CNCSim.Tests
                 Assert.True(whole > played + 100, played + " " + whole);
                 Assert.Equal(0, pathPixels(host));
             }
+        }
+
+        [Fact]
+        public void BumpMeshAfterTimerPlaybackMatchesAFullRebuild()
+        {
+            using (SimHost host = new SimHost())
+            {
+                host.Sim.ToolType = typeof(SphereTool);
+                host.Sim.ToolRadius = 20;
+                // The updated cells start at 102 (-1 for the border) on each axis, in the middle of
+                // a mesh cell of 4 material cells.
+                host.Load(SimHost.Record(71.5f, 71.5f, 5), SimHost.Record(71.5f, 71.5f, -10));
+                host.Play(PlayMode.Fast);
+                PositionNormalColoredTextured[] played = topGrid(host);
+
+                host.Sim.SetBumpMapCellSize(4);
+                PositionNormalColoredTextured[] rebuilt = topGrid(host);
+
+                for (int i = 0; i < rebuilt.Length; i++)
+                    Assert.Equal(rebuilt[i].Position.z, played[i].Position.z);
+                // Mesh vertices are 2 mm apart: this one, at (82, 72), is on the bowl's side.
+                int side = 41 * 76 + 36;
+                Assert.True(rebuilt[side].Normal.x < -0.2f);
+                Assert.Equal(rebuilt[side].Normal.x, played[side].Normal.x, 3);
+                Assert.Equal(rebuilt[side].Normal.z, played[side].Normal.z, 3);
+            }
+        }
+
+        /// <summary>
+        /// The 76 x 76 vertices of the block's top in the bump view's default mesh.
+        /// </summary>
+        private static PositionNormalColoredTextured[] topGrid(SimHost host)
+        {
+            IntPtr buffer = (IntPtr)typeof(VBORenderable<PositionNormalColoredTextured>)
+                .GetField("_vertexBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Mesh);
+            PositionNormalColoredTextured[] vertices = new PositionNormalColoredTextured[76 * 76];
+            int size = Marshal.SizeOf(typeof(PositionNormalColoredTextured));
+            for (int i = 0; i < vertices.Length; i++)
+                vertices[i] = (PositionNormalColoredTextured)Marshal.PtrToStructure(buffer + i * size, typeof(PositionNormalColoredTextured));
+            return vertices;
         }
 
         private static int pathPixels(SimHost host)

@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Reflection;
+using CNCSim.Drawing.Tools;
 using CNCSim.Milling;
 using CNCSim.Milling.Controllers;
 using CNCSim.Milling.Tools;
@@ -107,6 +110,15 @@ namespace CNCSim.Tests
                 Assert.Equal(53f, host.Height(78, 75), 3);
                 Assert.Equal(60f, host.Height(81, 75));
             }
+            using (SimHost host = new SimHost())
+            {
+                host.Sim.ToolType = typeof(ConeTool);
+                cut(host);
+
+                // With no angle the tip is a flat disc, Radius below the tool's point.
+                Assert.Equal(50f, host.Height(75, 75), 3);
+                Assert.Equal(50f, host.Height(78, 75), 3);
+            }
         }
 
         [Fact]
@@ -119,6 +131,25 @@ namespace CNCSim.Tests
                 Assert.Throws<ArgumentException>(() => host.Sim.ControllerType = typeof(BaseController));
                 Assert.Throws<ArgumentException>(() => host.Sim.ControllerType = typeof(string));
             }
+        }
+
+        [Fact]
+        public void ReplacedToolsAndToolViewsStopListening()
+        {
+            using (SimHost host = new SimHost())
+            {
+                host.Sim.ToolType = typeof(SphereTool);
+                host.Sim.ToolType = typeof(FlatTool);
+
+                Assert.Single(listeners(host, "ToolSettingsChanged"), target => target is BaseTool);
+                Assert.Single(listeners(host, "ToolViewColorChanged"), target => target is FlatToolView);
+            }
+        }
+
+        private static object[] listeners(SimHost host, string eventName)
+        {
+            Delegate handlers = (Delegate)typeof(CNCSimControl).GetField(eventName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Sim);
+            return handlers.GetInvocationList().Select(handler => handler.Target).ToArray();
         }
 
         private static SimHost plunge(Type toolType)

@@ -53,6 +53,8 @@ namespace CNCSim.Milling
 
         void context_ToolTypeChanged(Type toolType)
         {
+            if (_tool != null)
+                _tool.Dispose();
             _tool = (BaseTool)Activator.CreateInstance(toolType, _context);
         }
 

@@ -292,10 +292,10 @@ namespace CNCSim.Drawing.Objects
                     defInfo.UpperRightY);
                 BumpMaterialViewSettings bumpSettings
                     = _meshSettings as BumpMaterialViewSettings;
-                // GetMeshCoord rounds, so with cell size 4 material cells 9 and 10 map to mesh
-                // cells 2 and 3.
-                int llX = bumpSettings.GetMeshCoord(defInfo.LowerLeftX);
-                int llY = bumpSettings.GetMeshCoord(defInfo.LowerLeftY);
+                // The lower bounds round down to the vertex whose cells hold them: with cell size 4
+                // material cell 10 is in mesh cell 2. GetMeshCoord rounds the upper bounds.
+                int llX = defInfo.LowerLeftX / bumpSettings.BumpCellSize;
+                int llY = defInfo.LowerLeftY / bumpSettings.BumpCellSize;
                 int urX = bumpSettings.GetMeshCoord(defInfo.UpperRightX);
                 int urY = bumpSettings.GetMeshCoord(defInfo.UpperRightY);
                 updateVertexBuffer(_meshHeightMap, llX, llY, urX, urY);
@@ -426,9 +426,8 @@ namespace CNCSim.Drawing.Objects
             // upload data to video memory
             Gl.glActiveTexture(Gl.GL_TEXTURE1);
             Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[NormalMapTextureIndex]);
-            // A mipmap filter for magnification is not a valid GL value and is rejected by GL;
-            // only minification uses mipmaps.
-            Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
+            // Only minification uses mipmaps.
+            Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR);
             Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MIN_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
             // The whole bitmap is uploaded while still locked, since Scan0 is only valid until
             // UnlockBits.
@@ -509,7 +508,7 @@ namespace CNCSim.Drawing.Objects
             // upload normal map data to video memory
             Gl.glActiveTexture(Gl.GL_TEXTURE1);
             Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[1]);
-            Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
+            Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR);
             Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MIN_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
             // The whole texture is re-uploaded with its mipmaps even though only a rectangle
             // changed, because the mip levels depend on all pixels.
@@ -729,13 +728,12 @@ namespace CNCSim.Drawing.Objects
             BumpMaterialViewSettings bumpMaterialViewSettings =
                 _meshSettings as BumpMaterialViewSettings;
             int bumpCellSize = bumpMaterialViewSettings.BumpCellSize;
-            // Stepping by bumpCellSize from llX and llY only lands on the sampled cells when the
-            // bounds are multiples of the cell size; other starts round to the nearest mesh
-            // vertex.
-            for (int j = llY; j <= urY; j += bumpCellSize)
+            // The steps start at the multiples of bumpCellSize at or below llX and llY, the cells
+            // that the mesh vertices sample, so each vertex over the bounds is averaged again.
+            for (int j = llY - llY % bumpCellSize; j <= urY; j += bumpCellSize)
             {
                 int J = bumpMaterialViewSettings.GetMeshCoord(j);
-                for (int i = llX; i <= urX; i += bumpCellSize)
+                for (int i = llX - llX % bumpCellSize; i <= urX; i += bumpCellSize)
                 {
                     int I = bumpMaterialViewSettings.GetMeshCoord(i);
                     meshHeightMap[I, J] = getHeightApprox(bumpCellSize, heightMap, i, j);

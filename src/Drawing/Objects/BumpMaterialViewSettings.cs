@@ -78,9 +78,8 @@ namespace CNCSim.Drawing.Objects
             {
                 return ms.CellSize;
             }
-            // The factor is below 1 here, so the returned value is smaller than the material cell
-            // size.
-            return ms.CellSize * _meshNumCellsFactor;
+            // The factor is at most 1 here, so a mesh cell spans BumpCellSize material cells.
+            return ms.CellSize / _meshNumCellsFactor;
         }
         /// <summary>
         /// Gets the approximation of number of material cells in X direction.

@@ -260,9 +260,8 @@ namespace CNCSim.Drawing.Objects
             Gl.glActiveTexture(Gl.GL_TEXTURE0);
             Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[0]);
 
-            // A mipmap filter is not valid for MAG_FILTER, and GL rejects it with an error, so
-            // magnification keeps its previous filter.
-            Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
+            // Only minification uses mipmaps.
+            Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR);
             Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MIN_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
 
             // GDI stores 24bpp pixels as BGR, hence GL_BGR_EXT. gluBuild2DMipmaps rescales

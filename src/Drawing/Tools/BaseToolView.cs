@@ -14,7 +14,7 @@ namespace CNCSim.Drawing.Tools
     /// </summary>
     public abstract class BaseToolView : VBORenderable<PositionNormalColored>, IDisposable
     {
-        private ISimulationContext _context;
+        protected ISimulationContext _context;
         protected Vector3 _position;
 
         protected ToolViewSettings _settings { get { return _context.ToolViewSettings; } }

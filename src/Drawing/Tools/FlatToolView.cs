@@ -21,6 +21,13 @@ namespace CNCSim.Drawing.Tools
             createMeshes();
         }
 
+        public override void Dispose()
+        {
+            // A disposed view must not rebuild its buffers on a later colour change.
+            _context.ToolViewColorChanged -= context_ToolViewColorChanged;
+            base.Dispose();
+        }
+
         protected override void context_ToolSettingsChanged(CNCSim.Milling.Tools.ToolSettings toolSettings)
         {
             base.context_ToolSettingsChanged(toolSettings);

@@ -92,12 +92,12 @@ namespace CNCSim.Milling.Objects
             float x = _settings.Position.x;
 
             float lx = pt.x - x;
-            cx = (int)(lx / _settings.CellSize + 0.5f);
+            cx = (int)Math.Floor(lx / _settings.CellSize + 0.5f);
 
             float y = _settings.Position.y;
 
             float ly = pt.y - y;
-            cy = (int)(ly / _settings.CellSize + 0.5f);
+            cy = (int)Math.Floor(ly / _settings.CellSize + 0.5f);
         }
 
         #endregion Private methods

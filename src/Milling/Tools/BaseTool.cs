@@ -1,3 +1,4 @@
+using System;
 using CNCSim.Milling.Objects;
 
 namespace CNCSim.Milling.Tools
@@ -6,7 +7,7 @@ namespace CNCSim.Milling.Tools
     /// Base class for all tool representations for CNC simulator library.
     /// Describes base heightmap and contains code to manage tool heightmap.
     /// </summary>
-    public abstract class BaseTool
+    public abstract class BaseTool : IDisposable
     {
         #region fields
         /// <summary>
@@ -87,8 +88,7 @@ namespace CNCSim.Milling.Tools
         /// <param name="context">see <see cref="ISimulationContext"/></param>
         public BaseTool(ISimulationContext context)
         {
-            // Handlers are attached to the context and never removed, so the context keeps this
-            // tool alive.
+            // Handlers stay attached to the context, which keeps this tool alive, until Dispose.
             _context = context;
             context.MaterialSettingsChanged
                 += new MaterialEventHandler(context_MaterialSettingsChanged);
@@ -119,6 +119,17 @@ namespace CNCSim.Milling.Tools
         {
             createHeightMap(materialSettings);
             fillHeightMap(materialSettings);
+        }
+        #endregion
+
+        #region IDisposable
+        /// <summary>
+        /// Detaches the tool from the context's events, so a replaced tool stops following them.
+        /// </summary>
+        public void Dispose()
+        {
+            _context.MaterialSettingsChanged -= context_MaterialSettingsChanged;
+            _context.ToolSettingsChanged -= context_ToolSettingsChanged;
         }
         #endregion
 

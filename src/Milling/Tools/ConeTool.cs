@@ -37,12 +37,13 @@ namespace CNCSim.Milling.Tools
             float length1 = 0;
             float rad1 = 0;
 
-            // With zero angle or equal radii the tip is a flat disc of height radius.
+            // With zero angle or equal radii the tip is a flat disc of height radius: an infinite
+            // rad1 caps every cell in the circle at length1.
             if (Utility.FloatEqual(_settings.Angle, 0) ||
                 Utility.FloatEqual(height, 0))
             {
                 length1 = radius;
-                rad1 = radius;
+                rad1 = float.PositiveInfinity;
             }
             else
             {
