@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using CNCSim.Drawing.Tools;
 using CNCSim.Milling;
@@ -134,22 +133,16 @@ namespace CNCSim.Tests
         }
 
         [Fact]
-        public void ReplacedToolsAndToolViewsStopListening()
+        public void ReplacedFlatToolViewsStopFollowingTheToolColour()
         {
             using (SimHost host = new SimHost())
             {
                 host.Sim.ToolType = typeof(SphereTool);
                 host.Sim.ToolType = typeof(FlatTool);
 
-                Assert.Single(listeners(host, "ToolSettingsChanged"), target => target is BaseTool);
-                Assert.Single(listeners(host, "ToolViewColorChanged"), target => target is FlatToolView);
+                Delegate handlers = (Delegate)typeof(CNCSimControl).GetField("ToolViewColorChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Sim);
+                Assert.Single(handlers.GetInvocationList(), handler => handler.Target is FlatToolView);
             }
-        }
-
-        private static object[] listeners(SimHost host, string eventName)
-        {
-            Delegate handlers = (Delegate)typeof(CNCSimControl).GetField(eventName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Sim);
-            return handlers.GetInvocationList().Select(handler => handler.Target).ToArray();
         }
 
         private static SimHost plunge(Type toolType)

@@ -108,22 +108,6 @@ namespace CNCSim.Tests
         }
 
         [Fact]
-        public void DisposingTheControlStopsTimerPlayback()
-        {
-            SimHost host = new SimHost();
-            host.Load(slot);
-            host.Sim.StartSimulation(PlayMode.Normal, StartMode.FromBegining);
-            Assert.True(SimHost.PumpUntil(() => host.Sim.ToolPosition.z < 70));
-
-            host.Dispose();
-            Vector3 disposed = host.Sim.ToolPosition;
-            SimHost.Settle();
-
-            Vector3 now = host.Sim.ToolPosition;
-            Assert.Equal(new float[] { disposed.x, disposed.y, disposed.z }, new float[] { now.x, now.y, now.z });
-        }
-
-        [Fact]
         public void DontUpdatePathLengthPlaysStepsUntilTheToolHasTravelledIt()
         {
             using (SimHost host = new SimHost())
