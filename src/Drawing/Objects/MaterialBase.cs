@@ -26,7 +26,7 @@ namespace CNCSim.Drawing.Objects
         protected ISimulationContext _context;
 
         protected int[] _textures;
-        protected int _opimizedIndicesCount;
+        protected int _optimizedIndicesCount;
 
         // flags
         protected bool _diffuseTextureLoaded;
@@ -160,7 +160,7 @@ namespace CNCSim.Drawing.Objects
             // for this draw only and restored afterwards, so the buffer's allocated size stays
             // recorded.
             int tmp = _indicesCount;
-            _indicesCount = _opimizedIndicesCount;
+            _indicesCount = _optimizedIndicesCount;
 
             Gl.glPushAttrib(Gl.GL_ENABLE_BIT | Gl.GL_POLYGON_BIT);
 
@@ -307,9 +307,9 @@ namespace CNCSim.Drawing.Objects
             createVertexBuffer();
 
             // The buffer is sized for the unoptimized mesh. optimizeIndexBuffer only ever writes
-            // fewer or equal indices into it, so _opimizedIndicesCount can never exceed this.
+            // fewer or equal indices into it, so _optimizedIndicesCount can never exceed this.
             _indicesCount = (6 * numCellsX * numCellsY) + (12 * numCellsY) + (12 * numCellsX) + 6;
-            _opimizedIndicesCount = _indicesCount;
+            _optimizedIndicesCount = _indicesCount;
             createIndexBuffer();
 
             // Fills the full mesh so the buffer is valid before the first optimization pass runs.
@@ -611,7 +611,7 @@ namespace CNCSim.Drawing.Objects
 
             // The render path draws only this many indices; whatever lies after them in the buffer
             // is ignored.
-            _opimizedIndicesCount = curInd;
+            _optimizedIndicesCount = curInd;
 
             unmapIndexBuffer();
         }
@@ -892,7 +892,7 @@ namespace CNCSim.Drawing.Objects
             unmapIndexBuffer();
 
             // A full rebuild fills every reserved index, so the complete count is drawn again.
-            _opimizedIndicesCount = _indicesCount;
+            _optimizedIndicesCount = _indicesCount;
         }
 
 

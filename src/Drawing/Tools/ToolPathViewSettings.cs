@@ -20,11 +20,11 @@ namespace CNCSim.Drawing.Tools
 
         private Color _selectedColor = Color.Yellow;
 
-        private Vector3 myStartPosition = new Vector3();
+        private Vector3 _startPosition = new Vector3();
 
-        private float myZMatSize;
+        private float _zMatSize;
 
-        private float myZMatPos;
+        private float _zMatPos;
 
         #endregion Private members
 
@@ -44,18 +44,18 @@ namespace CNCSim.Drawing.Tools
 
         public Vector3 StartPosition
         {
-            get { return myStartPosition; }
-            set { myStartPosition = value; }
+            get { return _startPosition; }
+            set { _startPosition = value; }
         }
         public float ZMatSize
         {
-            get { return myZMatSize; }
-            set { myZMatSize = value; }
+            get { return _zMatSize; }
+            set { _zMatSize = value; }
         }
         public float ZMatPos
         {
-            get { return myZMatPos; }
-            set { myZMatPos = value; }
+            get { return _zMatPos; }
+            set { _zMatPos = value; }
         }
         #endregion Properties
     }

@@ -66,10 +66,10 @@ namespace CNCSim.Milling.Controllers
     
         #region Public methods
 
-        public virtual void Prepare(Vector3 startToolposition)
+        public virtual void Prepare(Vector3 startToolPosition)
         {
             _curPathIndex = 0;
-            _toolPosition = startToolposition;
+            _toolPosition = startToolPosition;
         }
         #endregion Public methods
 

@@ -116,12 +116,12 @@ namespace CNCSim.Milling.Objects
             // The sweep's grid origin is the corner of the tool footprint, found by shifting each
             // position by the radius. x1/y1 is the previous position and x2/y2 the current one.
             float r = _context.ToolSettings.Radius;
-            Vector3 ll = toolPosition - new Vector3(r, r, 0);
-            Vector3 ur = prevToolPos - new Vector3(r, r, 0);
+            Vector3 lowerLeft = toolPosition - new Vector3(r, r, 0);
+            Vector3 prevLowerLeft = prevToolPos - new Vector3(r, r, 0);
 
             int x1, x2, y1, y2;
-            calcMapCoords(ur, out x1, out y1);
-            calcMapCoords(ll, out x2, out y2);
+            calcMapCoords(prevLowerLeft, out x1, out y1);
+            calcMapCoords(lowerLeft, out x2, out y2);
 
             _error = false;
             _deformationInfo.Reset();
@@ -156,17 +156,17 @@ namespace CNCSim.Milling.Objects
             // cell and clamped to the map.
             if (_context.PlayMode != PlayMode.ToEnd)
             {
-                Vector3 ll2 = toolPosition + new Vector3(r, r, 0);
-                int x22, y22;
-                calcMapCoords(ll2, out x22, out y22);
+                Vector3 upperRight = toolPosition + new Vector3(r, r, 0);
+                int urX2, urY2;
+                calcMapCoords(upperRight, out urX2, out urY2);
 
-                ll2 = prevToolPos + new Vector3(r, r, 0);
-                int x32, y32;
-                calcMapCoords(ll2, out x32, out y32);
+                upperRight = prevToolPos + new Vector3(r, r, 0);
+                int urX1, urY1;
+                calcMapCoords(upperRight, out urX1, out urY1);
                 _deformationInfo.LowerLeftX = Math.Min(_settings.NumCellsX, Math.Max(0, Math.Min(x1 - 1, x2 - 1)));
                 _deformationInfo.LowerLeftY = Math.Min(_settings.NumCellsY, Math.Max(0, Math.Min(y1 - 1, y2 - 1)));
-                _deformationInfo.UpperRightX = Math.Max(0, Math.Min(_settings.NumCellsX, Math.Max(x22 + 1, x32 + 1)));
-                _deformationInfo.UpperRightY = Math.Max(0, Math.Min(_settings.NumCellsY, Math.Max(y22 + 1, y32 + 1)));
+                _deformationInfo.UpperRightX = Math.Max(0, Math.Min(_settings.NumCellsX, Math.Max(urX2 + 1, urX1 + 1)));
+                _deformationInfo.UpperRightY = Math.Max(0, Math.Min(_settings.NumCellsY, Math.Max(urY2 + 1, urY1 + 1)));
             }
 
         }
