@@ -213,10 +213,10 @@ namespace CNCSim.Drawing.Objects
                 return;
             }
             int isDiffTextureUsed = 0;
-            if (_textures[0] > 0 && _diffuseTextureLoaded)
+            if (_textures[DiffuseTextureIndex] > 0 && _diffuseTextureLoaded)
             {
                 Gl.glActiveTexture(Gl.GL_TEXTURE0);
-                Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[0]);
+                Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[DiffuseTextureIndex]);
                 if (_shaderProgramObject > 0)
                 {
                     int diffuseTexId = Gl.glGetUniformLocationARB(_shaderProgramObject, "diffuseTexture");
@@ -251,12 +251,12 @@ namespace CNCSim.Drawing.Objects
             {
                 return;
             }
-            if (_textures[0] > 0)
+            if (_textures[DiffuseTextureIndex] > 0)
             {
                 Gl.glActiveTexture(Gl.GL_TEXTURE0);
                 Gl.glBindTexture(Gl.GL_TEXTURE_2D, 0);
             }
-            if (_textures[1] > 0)
+            if (_textures[NormalMapTextureIndex] > 0)
             {
                 Gl.glActiveTexture(Gl.GL_TEXTURE1);
                 Gl.glBindTexture(Gl.GL_TEXTURE_2D, 0);
@@ -371,7 +371,7 @@ namespace CNCSim.Drawing.Objects
             BitmapData bitmapData = _normalMap.LockBits(
                 new Rectangle(0, 0, _normalMap.Width, _normalMap.Height),
                 ImageLockMode.WriteOnly, _normalMap.PixelFormat);
-            byte* memory = (byte*)(void*) bitmapData.Scan0;
+            byte* memory = (byte*)bitmapData.Scan0;
             for (int j = 0; j < _materialSettings.NumCellsY + 1; j++)
             {
                 // Each row starts at the Stride offset because rows may be padded past Width * 3
@@ -461,7 +461,7 @@ namespace CNCSim.Drawing.Objects
                 ImageLockMode.ReadWrite, _normalMap.PixelFormat);
             for (int j = llY; j <= urY; j++)
             {
-                byte* memory = (byte*)(void*)b.Scan0;
+                byte* memory = (byte*)b.Scan0;
                 // Rows are addressed from Scan0 directly so only pixels inside the deformation
                 // rectangle are rewritten.
                 byte* line = memory + b.Stride * j + llX * 3;
@@ -507,7 +507,7 @@ namespace CNCSim.Drawing.Objects
             }
             // upload normal map data to video memory
             Gl.glActiveTexture(Gl.GL_TEXTURE1);
-            Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[1]);
+            Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[NormalMapTextureIndex]);
             Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR);
             Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MIN_FILTER, Gl.GL_LINEAR_MIPMAP_LINEAR);
             // The whole texture is re-uploaded with its mipmaps even though only a rectangle
@@ -685,7 +685,7 @@ namespace CNCSim.Drawing.Objects
                 PixelFormat.Format24bppRgb);
             BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width,
                 bitmap.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
-            byte* memory = (byte*)(void*)bitmapData.Scan0;
+            byte* memory = (byte*)bitmapData.Scan0;
             for (int j = 0; j < meshNumCellsY + 1; j++)
             {
                 byte* line = memory;

@@ -258,7 +258,7 @@ namespace CNCSim.Drawing.Objects
             BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 
             Gl.glActiveTexture(Gl.GL_TEXTURE0);
-            Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[0]);
+            Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[DiffuseTextureIndex]);
 
             // Only minification uses mipmaps.
             Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER, Gl.GL_LINEAR);
@@ -280,15 +280,15 @@ namespace CNCSim.Drawing.Objects
         {
             // Binding only happens once a texture is loaded, so an untextured mesh is drawn with
             // vertex colours only.
-            if (_textures != null && _textures.Length > 0 && _textures[0] > 0 && _diffuseTextureLoaded)
+            if (_textures != null && _textures.Length > 0 && _textures[DiffuseTextureIndex] > 0 && _diffuseTextureLoaded)
             {
-                Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[0]);
+                Gl.glBindTexture(Gl.GL_TEXTURE_2D, _textures[DiffuseTextureIndex]);
             }
         }
 
         protected virtual void unbindTextures()
         {
-            if (_textures != null && _textures.Length > 0 && _textures[0] > 0)
+            if (_textures != null && _textures.Length > 0 && _textures[DiffuseTextureIndex] > 0)
             {
                 Gl.glBindTexture(Gl.GL_TEXTURE_2D, 0);
             }
@@ -340,7 +340,7 @@ namespace CNCSim.Drawing.Objects
             Vector3 n1, n2, n3, n4, n5, n6, n7, n8;
             Vector3 vx1, vx2, vx3, vx4, vx5, vx6, vx7, vx8;
 
-            Vector3 col = new Vector3((float)(_meshSettings.MeshColor.R / 255.0f), (float)(_meshSettings.MeshColor.G / 255.0f), (float)(_meshSettings.MeshColor.B / 255.0f));
+            Vector3 col = new Vector3(_meshSettings.MeshColor.R / 255.0f, _meshSettings.MeshColor.G / 255.0f, _meshSettings.MeshColor.B / 255.0f);
 
             float curTexX = 0.0f;
 
@@ -351,8 +351,8 @@ namespace CNCSim.Drawing.Objects
 
             // Texture steps divide by cells+1, so the last grid point gets a coordinate of
             // nx/(nx+1), slightly below 1.
-            float texDeltaX = 1.0f / (float)(numCellsX + 1);
-            float texDeltaY = 1.0f / (float)(numCellsY + 1);
+            float texDeltaX = 1.0f / (numCellsX + 1);
+            float texDeltaY = 1.0f / (numCellsY + 1);
 
             float curX = -_materialSettings.MaterialSizeX / 2;
 
@@ -565,7 +565,7 @@ namespace CNCSim.Drawing.Objects
             int numCellsY = _meshNumCellsY;
 
 
-            Vector3 col = new Vector3((float)(_meshSettings.MeshColor.R / 255.0f), (float)(_meshSettings.MeshColor.G / 255.0f), (float)(_meshSettings.MeshColor.B / 255.0f));
+            Vector3 col = new Vector3(_meshSettings.MeshColor.R / 255.0f, _meshSettings.MeshColor.G / 255.0f, _meshSettings.MeshColor.B / 255.0f);
             int ind = 0;
             for (int i = 0; i < numCellsX + 1; i++)
             {
@@ -642,9 +642,9 @@ namespace CNCSim.Drawing.Objects
             }
             // The plane is taken from three corners in grid-index units, not world units.
             // PointOnPlane is tested in the same space.
-            Vector3 v1 = new Vector3((float)left, (float)top, heightMap[left, top]);
-            Vector3 v2 = new Vector3((float)left, (float)bottom, heightMap[left, bottom]);
-            Vector3 v3 = new Vector3((float)right, (float)top, heightMap[right, top]);
+            Vector3 v1 = new Vector3(left, top, heightMap[left, top]);
+            Vector3 v2 = new Vector3(left, bottom, heightMap[left, bottom]);
+            Vector3 v3 = new Vector3(right, top, heightMap[right, top]);
 
             Plane pl = new Plane(v1, v2, v3);
             
@@ -653,7 +653,7 @@ namespace CNCSim.Drawing.Objects
             {
                 for (int l = top; l <= bottom; l++)
                 {
-                    if (!Utility.PointOnPlane(pl, new Vector3((float)k, (float)l, heightMap[k, l])))
+                    if (!Utility.PointOnPlane(pl, new Vector3(k, l, heightMap[k, l])))
                     {
                         subdivide(inds, ref curInd, heightMap, left, top, right, bottom);
                         added = true;
@@ -693,22 +693,22 @@ namespace CNCSim.Drawing.Objects
 
                 if (!norm && left > 0 && top > 0)
                 {
-                    norm = !Utility.PointOnPlane(pl, new Vector3((float)(left - 1), (float)(top - 1), heightMap[left - 1, top - 1]));
+                    norm = !Utility.PointOnPlane(pl, new Vector3(left - 1, top - 1, heightMap[left - 1, top - 1]));
                 }
 
                 if (!norm && right < numCellsX && top > 0)
                 {
-                    norm = !Utility.PointOnPlane(pl, new Vector3((float)(right + 1), (float)(top - 1), heightMap[right + 1, top - 1]));
+                    norm = !Utility.PointOnPlane(pl, new Vector3(right + 1, top - 1, heightMap[right + 1, top - 1]));
                 }
 
                 if (!norm && right < numCellsX && bottom < numCellsY)
                 {
-                    norm = !Utility.PointOnPlane(pl, new Vector3((float)(right + 1), (float)(bottom + 1), heightMap[right + 1, bottom + 1]));
+                    norm = !Utility.PointOnPlane(pl, new Vector3(right + 1, bottom + 1, heightMap[right + 1, bottom + 1]));
                 }
 
                 if (!norm && left > 0 && bottom < numCellsY)
                 {
-                    norm = !Utility.PointOnPlane(pl, new Vector3((float)(left - 1), (float)(bottom + 1), heightMap[left - 1, bottom + 1]));
+                    norm = !Utility.PointOnPlane(pl, new Vector3(left - 1, bottom + 1, heightMap[left - 1, bottom + 1]));
                 }
 
                 if (norm)
@@ -727,7 +727,7 @@ namespace CNCSim.Drawing.Objects
             {
                 for (int j = top; j <= bottom; j++)
                 {
-                    if (!Utility.PointOnPlane(pl, new Vector3((float)i, (float)j, heightMap[i, j])))
+                    if (!Utility.PointOnPlane(pl, new Vector3(i, j, heightMap[i, j])))
                     {
                         return true;
                     }

@@ -86,7 +86,7 @@ namespace CNCSim.Drawing.Tools
             {
                 inds[ip++] = offsetUp;                   
                 inds[ip++] = curIndexUp++;
-                inds[ip++] = (i < slices - 1) ? curIndexUp : offsetUp + 1;
+                inds[ip++] = (i < lastI) ? curIndexUp : offsetUp + 1;
             }
 
             // plast
