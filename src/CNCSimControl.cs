@@ -406,12 +406,10 @@ namespace CNCSim
         {
             get 
             {
-                bool b;
                 lock (_endSimOnlyMutex)
                 {
-                    b = _endSimOnly;
+                    return _endSimOnly;
                 }
-                return b;
             }
             set 
             {

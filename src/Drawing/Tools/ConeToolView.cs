@@ -65,7 +65,7 @@ namespace CNCSim.Drawing.Tools
 
                 // Color channels are bytes, so dividing by 255 maps them to the 0..1 range OpenGL
                 // expects.
-                Gl.glColor3f(c.R / 255f, _settings.ToolColor.G / 255f, _settings.ToolColor.B / 255f);
+                Gl.glColor3f(c.R / 255f, c.G / 255f, c.B / 255f);
                 Glu.gluCylinder(_cylinder, _toolSettings.Radius, _toolSettings.Radius, _settings.Height, slices, slices);
 
                 // The shank starts at the origin and runs up +Z, so the tip is placed directly

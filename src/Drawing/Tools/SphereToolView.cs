@@ -58,7 +58,7 @@ namespace CNCSim.Drawing.Tools
             {
                 System.Drawing.Color color = _settings.ToolColor;
                 
-                Gl.glColor3f(color.R / 255f, _settings.ToolColor.G / 255f, _settings.ToolColor.B / 255f);
+                Gl.glColor3f(color.R / 255f, color.G / 255f, color.B / 255f);
                 // Cylinder runs from z 0 to Height with the tool radius, and the sphere of the
                 // same radius sits at the origin, so its lower half forms the ball end.
                 Glu.gluCylinder(_cylinder, _toolSettings.Radius, _toolSettings.Radius, _settings.Height, _settings.Slices, _settings.Slices);
