@@ -500,7 +500,7 @@ namespace CNCSim
             update(_updateTimer.Interval);
         }
 
-        void CNCSimControl_Resize(object sender, System.EventArgs e)
+        void RenderTarget_Resize(object sender, System.EventArgs e)
         {
             if (_renderSystem  == null)
                 return;
@@ -508,7 +508,7 @@ namespace CNCSim
             _renderSystem.Reset();
         }
 
-        void CNCSimControl_Paint(object sender, PaintEventArgs e)
+        void RenderTarget_Paint(object sender, PaintEventArgs e)
         {
             if (_renderSystem == null)
                 return;
@@ -637,8 +637,8 @@ namespace CNCSim
                 _drawArgs.Camera = _renderSystem.Camera;
 
                 // Input and painting are hooked to the render target, not to this control.
-                createArgs.RenderTarget.Paint += new PaintEventHandler(CNCSimControl_Paint);
-                createArgs.RenderTarget.Resize += new EventHandler(CNCSimControl_Resize);
+                createArgs.RenderTarget.Paint += new PaintEventHandler(RenderTarget_Paint);
+                createArgs.RenderTarget.Resize += new EventHandler(RenderTarget_Resize);
                 createArgs.RenderTarget.MouseMove += new MouseEventHandler(RenderTarget_MouseMove);
                 createArgs.RenderTarget.MouseUp += new MouseEventHandler(RenderTarget_MouseUp);
                 createArgs.RenderTarget.MouseDown += new MouseEventHandler(RenderTarget_MouseDown);

@@ -93,7 +93,7 @@ namespace CNCSim.Drawing.Tools
         {            
             // Computes the tip height before the base handler runs, so any mesh rebuild it
             // triggers already sees the new value.
-            float p = toolSettings.Radius - toolSettings.Radius2;
+            float radiusDiff = toolSettings.Radius - toolSettings.Radius2;
             // A zero angle would make Tan zero and the division infinite, so the tip height falls
             // back to Radius. Otherwise height = (Radius - Radius2) / tan(Angle); e.g. 5 - 1 = 4
             // at 45° (in radians) gives 4.
@@ -103,7 +103,7 @@ namespace CNCSim.Drawing.Tools
             }
             else
             {
-                _tipHeight = (float)(p / Math.Tan(toolSettings.Angle));
+                _tipHeight = (float)(radiusDiff / Math.Tan(toolSettings.Angle));
             }
             base.context_ToolSettingsChanged(toolSettings);
         }
